@@ -58,7 +58,7 @@ namespace KvaserFvaserBridge
             int ftdi_no = 1;
             int can_no = 0;
             string comport="";
-            if (args.Length > 1)
+            if (args.Length > 2)
             {
                 switch(args[0])
                 {
@@ -80,8 +80,6 @@ namespace KvaserFvaserBridge
                         comport = args[1];
                         break;
                 }
-                // Reached whenever two or more arguments are given, so exactly two arguments throw
-                // an index exception here.
                 can_no  = int.Parse(args[2]);
             }
             if (args.Length > 3)
@@ -144,13 +142,6 @@ namespace KvaserFvaserBridge
                 throw new Exception("Failed to Turn On CAN Bus, status : " + stat);
             }
             
-            // The CAN-to-serial thread is started before the serial side is opened below. A frame
-            // that arrives in that gap reaches a port that is not open yet.
-            _transmitThread = new Thread(TransmitThread);
-            _transmitThread.Name = "TransmitThread VCAN --> FTDI";
-            _transmitThread.IsBackground = true;
-            _transmitThread.Start();
-
             switch(port)
             {
                 case comPortUse.useFtdi :
@@ -184,6 +175,11 @@ namespace KvaserFvaserBridge
                     _serialPort.DtrEnable = true;
                     break;
             }
+            // The CAN-to-serial thread starts once the serial side is open.
+            _transmitThread = new Thread(TransmitThread);
+            _transmitThread.Name = "TransmitThread VCAN --> FTDI";
+            _transmitThread.IsBackground = true;
+            _transmitThread.Start();
             while (true)
             {
                 switch (port)
@@ -304,8 +300,6 @@ namespace KvaserFvaserBridge
             
             CanMessage msg = new CanMessage();
             msg.Flags.rtr = false;
-            // rtr is never updated from the received flags, so every forwarded frame is formatted
-            // as a data frame.
             msg.Flags.extended = false;
 
             uint written = 0;
@@ -330,6 +324,7 @@ namespace KvaserFvaserBridge
                 }
                 msg.id = (uint)canId;
                 msg.length = (byte)donCnt;
+                msg.Flags.rtr = (flags & canlibCLSNET.Canlib.canMSG_RTR) != 0;
                 msg.Flags.extended = (flags & canlibCLSNET.Canlib.canMSG_EXT) != 0;
                 msg.Flags.canFDMSG_FDF = (flags & canlibCLSNET.Canlib.canFDMSG_FDF) != 0;
                 msg.Flags.canFDMSG_BRS = (flags & canlibCLSNET.Canlib.canFDMSG_BRS) != 0;
@@ -482,6 +477,8 @@ namespace KvaserFvaserBridge
                         return false;
                     }
 
+                    // A remote frame carries a DLC but no data digits.
+                    msg.Flags.rtr = buf[0] == 'r' || buf[0] == 'R';
                     msg.Flags.canFDMSG_BRS = false;
                     msg.Flags.canFDMSG_FDF = false;
                     // x and X are checked only right after the type letter. Any other character
@@ -565,18 +562,21 @@ namespace KvaserFvaserBridge
                     }
                     index++;
 
-                    // msg.length is already expanded from the DLC code. Example: DLC "A" needs 16
-                    // bytes, so 32 hex digits.
-                    if (!isHexRange(buf, index, msg.length * 2))
+                    if (!msg.Flags.rtr)
                     {
-                        nextBufIndex = skipLine(buf);
-                        return false;
-                    }
-                    for (int i = 0; i < msg.length; i++)
-                    {
-                        tmpStr = new string(buf, index, 2);
-                        msg.data[i] = Convert.ToByte(tmpStr,16);
-                        index += 2;
+                        // msg.length is already expanded from the DLC code. Example: DLC "A" needs 16
+                        // bytes, so 32 hex digits.
+                        if (!isHexRange(buf, index, msg.length * 2))
+                        {
+                            nextBufIndex = skipLine(buf);
+                            return false;
+                        }
+                        for (int i = 0; i < msg.length; i++)
+                        {
+                            tmpStr = new string(buf, index, 2);
+                            msg.data[i] = Convert.ToByte(tmpStr,16);
+                            index += 2;
+                        }
                     }
                     nextBufIndex = index;
                     return true;
