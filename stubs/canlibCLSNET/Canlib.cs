@@ -122,8 +122,8 @@ namespace canlibCLSNET
             if (!ch.fd && ((flag & canFDMSG_FDF) != 0 || dlc > 8))
                 return canStatus.canERR_PARAM;
             byte[] datagram = new byte[8 + dlc];
-            BinaryPrimitives.WriteInt32LittleEndian(new Span<byte>(datagram, 0, 4), id);
-            BinaryPrimitives.WriteInt32LittleEndian(new Span<byte>(datagram, 4, 4), flag);
+            BinaryPrimitives.WriteInt32LittleEndian(datagram.AsSpan(0), id);
+            BinaryPrimitives.WriteInt32LittleEndian(datagram.AsSpan(4), flag);
             Array.Copy(msg, 0, datagram, 8, dlc);
             ch.socket.SendTo(datagram, ch.other);
             return canStatus.canOK;
@@ -142,8 +142,8 @@ namespace canlibCLSNET
                 return canStatus.canERR_NOMSG;
             byte[] datagram = new byte[8 + 64];
             int n = ch.socket.Receive(datagram);
-            id = BinaryPrimitives.ReadInt32LittleEndian(new ReadOnlySpan<byte>(datagram, 0, 4));
-            flag = BinaryPrimitives.ReadInt32LittleEndian(new ReadOnlySpan<byte>(datagram, 4, 4));
+            id = BinaryPrimitives.ReadInt32LittleEndian(datagram.AsSpan(0));
+            flag = BinaryPrimitives.ReadInt32LittleEndian(datagram.AsSpan(4));
             dlc = n - 8;
             Array.Copy(datagram, 8, msg, 0, dlc);
             time = ch.opened.ElapsedMilliseconds;
