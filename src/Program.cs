@@ -157,7 +157,7 @@ namespace KvaserFvaserBridge
                         throwExceptionIfNOK(_ftdi.SetFlowControl(FTDI.FT_FLOW_CONTROL.FT_FLOW_NONE, 0, 0), "FTDI Set flow Control");
                         // Each received byte signals dataReceivedEvent, which wakes
                         // ExecuteReadFtdi before its 1 ms wait runs out.
-                        throwExceptionIfNOK(_ftdi.SetEventNotification(FTDI.FT_EVENTS.FT_EVENT_RXCHAR, dataReceivedEvent as EventWaitHandle), "SetEventNotification");
+                        throwExceptionIfNOK(_ftdi.SetEventNotification(FTDI.FT_EVENTS.FT_EVENT_RXCHAR, dataReceivedEvent), "SetEventNotification");
                         throwExceptionIfNOK(_ftdi.Purge(FTDI.FT_PURGE.FT_PURGE_RX|FTDI.FT_PURGE.FT_PURGE_TX),"Purging");
                     }
                     else
@@ -336,7 +336,7 @@ namespace KvaserFvaserBridge
                 switch (port)
                 {
                     case comPortUse.useFtdi:
-                        _ftdi.Write(str, (int)str.Length, ref written);
+                        _ftdi.Write(str, str.Length, ref written);
                         if (written != str.Length) throw new FTDI.FT_EXCEPTION("FTDI Selvilia Driver: Unable to write to device " + _ftdi + ". Tried to write " + str.Length + " bytes, only wrote " + written + " bytes.");
                         break;
                     case comPortUse.useSerial:
