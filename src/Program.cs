@@ -294,7 +294,7 @@ namespace KvaserFvaserBridge
         {
             int canId;
             byte[] buf = new byte[CAN_MAX_DLC];
-            int donCnt;
+            int dlc;
             int flags;
             long timeStamp;
             
@@ -306,7 +306,7 @@ namespace KvaserFvaserBridge
             canlibCLSNET.Canlib.canStatus stat  ;
             while (true)
             {
-                stat = canlibCLSNET.Canlib.canReadWait(_canHandler, out canId, buf, out donCnt, out flags, out timeStamp,10);
+                stat = canlibCLSNET.Canlib.canReadWait(_canHandler, out canId, buf, out dlc, out flags, out timeStamp,10);
                 // The 10 ms timeout passed with no frame, so the thread loops to wait again.
                 if (stat == canlibCLSNET.Canlib.canStatus.canERR_NOMSG)
                 {
@@ -323,14 +323,14 @@ namespace KvaserFvaserBridge
                     continue;
                 }
                 msg.id = (uint)canId;
-                msg.length = (byte)donCnt;
+                msg.length = (byte)dlc;
                 msg.Flags.rtr = (flags & canlibCLSNET.Canlib.canMSG_RTR) != 0;
                 msg.Flags.extended = (flags & canlibCLSNET.Canlib.canMSG_EXT) != 0;
                 msg.Flags.canFDMSG_FDF = (flags & canlibCLSNET.Canlib.canFDMSG_FDF) != 0;
                 msg.Flags.canFDMSG_BRS = (flags & canlibCLSNET.Canlib.canFDMSG_BRS) != 0;
-                // donCnt is the byte count returned by CANlib. In FD mode it can reach 64, which
+                // dlc is the byte count returned by CANlib. In FD mode it can reach 64, which
                 // fits msg.data and buf.
-                Array.Copy(buf, msg.data, donCnt);
+                Array.Copy(buf, msg.data, dlc);
                 string str = msgToStrmsg(msg);
                 written = 0;
                 switch (port)
@@ -606,11 +606,11 @@ namespace KvaserFvaserBridge
             return end < 0 ? buf.Length : end + 1;
         }
         // throw exception
-        private static void throwExceptionIfNOK(FTDI.FT_STATUS fT_STATUS, string action)
+        private static void throwExceptionIfNOK(FTDI.FT_STATUS status, string action)
         {
-            if (fT_STATUS != FTDI.FT_STATUS.FT_OK)
+            if (status != FTDI.FT_STATUS.FT_OK)
             {
-                string str = string.Format("FTDI returns error status {0} when performing {1}", fT_STATUS, action);
+                string str = string.Format("FTDI returns error status {0} when performing {1}", status, action);
                 throw new Exception(str);
             }
         }
