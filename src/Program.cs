@@ -114,7 +114,6 @@ namespace KvaserFvaserBridge
                 throw new Exception(str);
             }
             
-                stat = canlibCLSNET.Canlib.canStatus.canOK;
             if (isFD)
                 stat = canlibCLSNET.Canlib.canSetBusParams(_canHandler, canlibCLSNET.Canlib.canFD_BITRATE_500K_80P, 0, 0, 0, 0, 0);
             else
@@ -417,7 +416,7 @@ namespace KvaserFvaserBridge
                 case 48:
                     str += "E";
                     break;
-                case 64:
+                case CAN_MAX_DLC:
                     str += "F";
                     break;
                 default:
